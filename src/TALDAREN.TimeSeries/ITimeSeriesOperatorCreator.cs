@@ -1,0 +1,6 @@
+namespace TALDAREN.TimeSeries;
+
+public interface ITimeSeriesOperatorCreator
+{
+    ITimeSeriesOperator Create(ITimeSeriesIdentity identity);
+}
