@@ -1,10 +1,23 @@
+using InfluxDB.Client.Core.Exceptions;
 using Xunit;
 using static TALDAREN.TimeSeries.InfluxDB.InfluxDBTimeSeriesOperator;
 
 namespace TALDAREN.TimeSeries.InfluxDB.Tests;
 
-public class InfluxDBTimeSeriesOperatorTests
+public class InfluxDBTimeSeriesOperatorTests(InfluxDBStubFixture stub) : IClassFixture<InfluxDBStubFixture>
 {
+    static VariableInsertItem Item(string variable, object? value, DateTime time, int quality = 0) => new()
+    {
+        Variable = variable,
+        Value = value,
+        Time = time,
+        DataQuality = quality,
+        ColumnName = GetColumn(value!)
+    };
+
+    // Points are written in milliseconds.
+    static DateTime Milliseconds(DateTime time) => new(time.Ticks - time.Ticks % TimeSpan.TicksPerMillisecond, time.Kind);
+
     [Fact]
     public void GetColumnPicksTheColumnOfTheValue()
     {
@@ -13,5 +26,109 @@ public class InfluxDBTimeSeriesOperatorTests
         Assert.Equal(SValueColumn, GetColumn("text"));
         Assert.Equal([FValueColumn, FValueColumn, FValueColumn], [GetColumn(1.5f), GetColumn(1.5), GetColumn(1.5m)]);
         Assert.Equal([LValueColumn, LValueColumn], [GetColumn(5), GetColumn(true)]);
+    }
+
+    [Fact]
+    public async Task CreateSignsInAndEnsuresTheBucket()
+    {
+        using (var first = (InfluxDBTimeSeriesOperator)stub.Create("connect", "userName=admin&password=secret"))
+        {
+            var bucket = await first.Client.GetBucketsApi().FindBucketByNameAsync("connect");
+            var orgs = await first.Client.GetOrganizationsApi().FindOrganizationsAsync(org: "org");
+            Assert.Equal(orgs[0].Id, bucket.OrgID);
+        }
+
+        // The bucket is found: creating it a second time would be refused.
+        stub.Create("connect", "userName=admin&password=secret").Dispose();
+
+        Assert.Throws<UnauthorizedException>(() => stub.Create("other", "userName=admin&password=wrong"));
+    }
+
+    [Fact]
+    public void InsertedItemsAreWrittenAndQueried()
+    {
+        using var timeSeries = stub.Create("write");
+        var now = DateTime.Now;
+        var time = Milliseconds(now.AddSeconds(-5));
+        var values = new Dictionary<string, object>
+        {
+            ["text, \"x\"=1"] = "a \"quoted\", text",
+            ["time"] = new DateTime(2024, 1, 2, 3, 4, 5),
+            ["unsigned"] = ulong.MaxValue,
+            ["long"] = -7L
+        };
+        List<VariableInsertItem> items = [.. values.Select(x => Item(x.Key, x.Value, time)), Item("null", null, time),
+            Item("double", 1.25, time), Item("double", 2.5, time.AddSeconds(1))];
+
+        Assert.Equal(items.Count, timeSeries.Insert(items));
+        InfluxDBStubFixture.WaitForWrite(timeSeries);
+        Assert.Equal(0, timeSeries.ItemsCount);
+
+        foreach (var (variable, value) in values)
+        {
+            using var reader = timeSeries.QueryVariables([variable], GetColumn(value), now.AddMinutes(-1), now, null, 10);
+            Assert.True(reader.Read());
+            Assert.Equal(value is DateTime date ? date.ToString("yyyy-MM-dd HH:mm:ss") : value, reader["_value"]);
+            Assert.Equal(variable, reader["variable"]);
+            Assert.False(reader.Read());
+        }
+
+        using (var reader = timeSeries.QueryVariables(["null"], LValueColumn, now.AddMinutes(-1), now, null, 10))
+            Assert.False(reader.Read());
+
+        using (var reader = timeSeries.QueryVariables(["double"], FValueColumn, now.AddMinutes(-1), now, null, 10))
+        {
+            var rows = new List<(object?, object?)>();
+            while (reader.Read())
+                rows.Add((reader["_value"], reader["_time"]));
+            Assert.Equal([(2.5, time.AddSeconds(1)), (1.25, time)], rows);
+            Assert.Equal(DateTimeKind.Local, ((DateTime)rows[0].Item2!).Kind);
+        }
+
+        using (var reader = timeSeries.QueryVariables(["double"], FValueColumn, now.AddMinutes(-1), now, null, 1))
+        {
+            Assert.True(reader.Read());
+            Assert.Equal(2.5, reader["_value"]);
+            Assert.False(reader.Read());
+        }
+    }
+
+    [Fact]
+    public void LastInsertItemHoldsTheNewestTime()
+    {
+        using var timeSeries = stub.Create("last");
+        var time = DateTime.Now;
+
+        timeSeries.Insert([Item("v", 2L, time)]);
+        timeSeries.Insert([Item("v", 1L, time.AddSeconds(-1))]);
+        Assert.Equal(2L, timeSeries.GetLastInsertItem("v")!.Value);
+
+        timeSeries.Insert([Item("v", 3L, time.AddSeconds(1))]);
+        var last = timeSeries.GetLastInsertItem("v")!;
+        Assert.Equal((3L, time.AddSeconds(1)), (last.Value, last.Time));
+        Assert.Null(timeSeries.GetLastInsertItem("other"));
+    }
+
+    [Fact]
+    public void QueryRangeRules()
+    {
+        using var timeSeries = stub.Create("rules");
+        var now = DateTime.Now;
+
+        foreach (var (begin, end) in new[] { (now, now.AddSeconds(-1)), (now.AddHours(1), now.AddHours(2)) })
+        {
+            using var reader = timeSeries.QueryVariables(["v"], LValueColumn, begin, end, null, 10, out var ql);
+            Assert.Null(ql);
+            Assert.False(reader.Read());
+        }
+
+        var second = now.AddTicks(-(now.Ticks % TimeSpan.TicksPerSecond)).AddSeconds(-3);
+        timeSeries.Insert([Item("v", 5L, second.AddMilliseconds(500)), Item("v", 6L, second.AddSeconds(1))]);
+        InfluxDBStubFixture.WaitForWrite(timeSeries);
+
+        using var found = timeSeries.QueryVariables(["v"], LValueColumn, second, second, null, 10);
+        Assert.True(found.Read());
+        Assert.Equal(5L, found["_value"]);
+        Assert.False(found.Read());
     }
 }
