@@ -136,20 +136,22 @@ public class InfluxDBTimeSeriesOperator : ITimeSeriesOperator
 
                                         from(bucket: "{EscapeFlux(Identity.Bucket)}")
                                           |> range(start: 0, stop: now())
-                                          |> filter(fn: (r) => r["_measurement"] == "variables" and r["variable"] == "{EscapeFlux(item.Key)}")
+                                          |> filter(fn: (r) => r["_measurement"] == "{EscapeFlux(Identity.Measurement)}" and r["variable"] == "{EscapeFlux(item.Key)}")
                                           |> sort(columns: ["_time"], desc: true)
                                           |> limit(n: 1)
 
                                         """);
-            if (records.Count > 0)
+            var valueRecord = records.SelectMany(x => x.Records).FirstOrDefault(x => x.GetField() == item.Value);
+            var qualityRecord = records.SelectMany(x => x.Records).FirstOrDefault(x => x.GetField() == DataQualityColumn);
+            if (valueRecord != null)
             {
-                object value = records[0].Records[0].GetValue();
+                object value = valueRecord.GetValue();
                 lastItems[item.Key] = new VariableInsertItem
                 {
                     Value = value,
-                    DataQuality = int.Parse(records[0].Records[0].GetValueByKey(DataQualityColumn)?.ToString() ?? "0"),
+                    DataQuality = int.Parse(qualityRecord?.GetValue()?.ToString() ?? "0"),
                     Variable = item.Key,
-                    Time = records[0].Records[0].GetTimeInDateTime()?.ToLocalTime() ?? DateTime.Now
+                    Time = valueRecord.GetTimeInDateTime()?.ToLocalTime() ?? DateTime.Now
                 };
             }
         }

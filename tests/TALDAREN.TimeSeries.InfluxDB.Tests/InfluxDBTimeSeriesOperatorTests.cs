@@ -131,4 +131,23 @@ public class InfluxDBTimeSeriesOperatorTests(InfluxDBStubFixture stub) : IClassF
         Assert.Equal(5L, found["_value"]);
         Assert.False(found.Read());
     }
+
+    [Fact]
+    public void InitLastItemsRestoresTheLastValues()
+    {
+        var time = Milliseconds(DateTime.Now.AddSeconds(-3));
+        using (var writer = stub.Create("init", measurement: "plant"))
+        {
+            writer.Insert([Item("a", 1.5, time.AddSeconds(-1), 1), Item("a", 2.5, time, 192), Item("b", 7L, time, 3)]);
+            InfluxDBStubFixture.WaitForWrite(writer);
+        }
+
+        using var timeSeries = stub.Create("init", measurement: "plant");
+        Assert.Equal(2, timeSeries.InitLastItems(new() { ["a"] = FValueColumn, ["b"] = LValueColumn }));
+
+        var a = timeSeries.GetLastInsertItem("a")!;
+        var b = timeSeries.GetLastInsertItem("b")!;
+        Assert.Equal((2.5, 192, time), (a.Value, a.DataQuality, a.Time));
+        Assert.Equal((7L, 3, time), (b.Value, b.DataQuality, b.Time));
+    }
 }
