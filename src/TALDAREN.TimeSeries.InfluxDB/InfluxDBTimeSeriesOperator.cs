@@ -77,7 +77,7 @@ public class InfluxDBTimeSeriesOperator : ITimeSeriesOperator
                     var sw = System.Diagnostics.Stopwatch.GetTimestamp();
                     logger.LogInformation("Begin send to influx {sw},{count}", sw, swap.Count);
                     await InsertCore(swap);
-                    logger.LogInformation("End send to influx {sw}", TimeSpan.FromTicks(System.Diagnostics.Stopwatch.GetTimestamp() - sw));
+                    logger.LogInformation("End send to influx {sw}", System.Diagnostics.Stopwatch.GetElapsedTime(sw));
 
                     this.lastWriteTime = DateTime.Now;
                     writeCount++;
