@@ -306,8 +306,7 @@ public class InfluxDBTimeSeriesOperator : ITimeSeriesOperator
             return new FluxTableDataReader(Array.Empty<FluxRecord>());
         }
 
-        if (beginTime.HasValue)
-            conds.Add($"start: {beginTime.Value.ToUniversalTime():yyyy-MM-ddTHH:mm:ssZ}");
+        conds.Add(beginTime.HasValue ? $"start: {beginTime.Value.ToUniversalTime():yyyy-MM-ddTHH:mm:ssZ}" : "start: 0");
 
         if (endTime.HasValue)
             conds.Add($"stop: {endTime.Value.AddSeconds(replacedEndTime ? 0 : 1).ToUniversalTime():yyyy-MM-ddTHH:mm:ssZ}");
@@ -321,7 +320,7 @@ public class InfluxDBTimeSeriesOperator : ITimeSeriesOperator
                 {range}
                 |> filter(fn: (r) => r["_measurement"] == "{EscapeFlux(Identity.Measurement)}" and r["_field"] == "{EscapeFlux(field)}" and ({string.Join(" or ", variables.Select(x => "r[\"variable\"] == \"" + EscapeFlux(x) + "\""))}))
                 |> sort(columns: ["_time"], desc: true)
-                |> limit(n: {take})
+                |> limit(n: {take ?? int.MaxValue}, offset: {skip ?? 0})
               
               """;
 

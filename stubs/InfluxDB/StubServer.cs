@@ -277,7 +277,7 @@ class Store(string orgName)
                 "sort" when Argument<List<object>>(args, "columns", new List<object> { "_value" }) is var columns
                     && (Argument<bool>(args, "desc", false) ? -1 : 1) is var sign => rows => rows.OrderBy(r => r, Comparer<Row>.Create((a, b) =>
                         sign * columns.Select(c => Comparer<object>.Default.Compare(a[(string)c], b[(string)c])).FirstOrDefault(c => c != 0))),
-                "limit" when Argument<long>(args, "n") is var n => rows => rows.Take((int)n),
+                "limit" when Argument<long>(args, "n") is var n => rows => rows.Skip((int)Argument<long>(args, "offset", 0L)).Take((int)n),
                 _ => throw new FormatException($"undefined identifier {name}")
             };
             tables = tables.Select(t => (t.Series, step(t.Rows).ToList())).ToList();

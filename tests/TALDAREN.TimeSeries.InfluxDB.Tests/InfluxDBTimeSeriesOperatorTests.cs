@@ -130,6 +130,18 @@ public class InfluxDBTimeSeriesOperatorTests(InfluxDBStubFixture stub) : IClassF
         Assert.True(found.Read());
         Assert.Equal(5L, found["_value"]);
         Assert.False(found.Read());
+
+        // No begin time reads from the start, no take reads all, skip pages.
+        using (var all = timeSeries.QueryVariables(["v"], LValueColumn, null, null, null, null))
+        {
+            Assert.True(all.Read() && all.Read());
+            Assert.Equal(5L, all["_value"]);
+        }
+
+        using var paged = timeSeries.QueryVariables(["v"], LValueColumn, null, now, 1, 1);
+        Assert.True(paged.Read());
+        Assert.Equal(5L, paged["_value"]);
+        Assert.False(paged.Read());
     }
 
     [Fact]
