@@ -66,9 +66,9 @@ public class InfluxDBTimeSeriesOperator : ITimeSeriesOperator
         {
             try
             {
+                var swap = Interlocked.Exchange(ref this.items, new());
                 try
                 {
-                    var swap = Interlocked.Exchange(ref this.items, new());
                     if (swap.IsEmpty)
                     {
                         continue;
@@ -85,6 +85,10 @@ public class InfluxDBTimeSeriesOperator : ITimeSeriesOperator
                 catch (Exception e)
                 {
                     logger.LogError(e.ToString());
+                    // The server refused the batch or was not reached: send it again.
+                    if (e is InfluxException)
+                        foreach (var item in swap)
+                            items.Add(item);
                 }
             }
             finally
@@ -106,6 +110,7 @@ public class InfluxDBTimeSeriesOperator : ITimeSeriesOperator
 
     public void Dispose()
     {
+        InsertCore(Interlocked.Exchange(ref this.items, new())).GetAwaiter().GetResult();
         Client.Dispose();
     }
 

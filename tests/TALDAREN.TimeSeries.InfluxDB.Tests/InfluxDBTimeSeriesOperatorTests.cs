@@ -94,6 +94,28 @@ public class InfluxDBTimeSeriesOperatorTests(InfluxDBStubFixture stub) : IClassF
     }
 
     [Fact]
+    public void RefusedAndDisposedItemsAreStillWritten()
+    {
+        var time = Milliseconds(DateTime.Now.AddSeconds(-1));
+        var timeSeries = (InfluxDBTimeSeriesOperator)stub.Create("queued");
+        timeSeries.Identity.Bucket = "queued-later"; // not created yet: the server refuses the writes
+        timeSeries.Insert([Item("a", 1L, time)]);
+        Thread.Sleep(2000);
+
+        using var reader = stub.Create("queued-later");
+        InfluxDBStubFixture.WaitForWrite(timeSeries);
+        timeSeries.Insert([Item("b", 2L, time)]);
+        timeSeries.Dispose();
+
+        foreach (var (variable, value) in new[] { ("a", 1L), ("b", 2L) })
+        {
+            using var found = reader.QueryVariables([variable], LValueColumn, time, time, null, 1);
+            Assert.True(found.Read());
+            Assert.Equal(value, found["_value"]);
+        }
+    }
+
+    [Fact]
     public void LastInsertItemHoldsTheNewestTime()
     {
         using var timeSeries = stub.Create("last");
