@@ -262,6 +262,7 @@ public class InfluxDBTimeSeriesOperator : ITimeSeriesOperator
                 {
                     v.Time = item.Time;
                     v.Value = item.Value;
+                    v.DataQuality = item.DataQuality;
                 }
 
                 return v;

@@ -125,9 +125,9 @@ public class InfluxDBTimeSeriesOperatorTests(InfluxDBStubFixture stub) : IClassF
         timeSeries.Insert([Item("v", 1L, time.AddSeconds(-1))]);
         Assert.Equal(2L, timeSeries.GetLastInsertItem("v")!.Value);
 
-        timeSeries.Insert([Item("v", 3L, time.AddSeconds(1))]);
+        timeSeries.Insert([Item("v", 3L, time.AddSeconds(1), 192)]);
         var last = timeSeries.GetLastInsertItem("v")!;
-        Assert.Equal((3L, time.AddSeconds(1)), (last.Value, last.Time));
+        Assert.Equal((3L, time.AddSeconds(1), 192), (last.Value, last.Time, last.DataQuality));
         Assert.Null(timeSeries.GetLastInsertItem("other"));
     }
 
