@@ -15,9 +15,9 @@ namespace TALDAREN.TimeSeries.InfluxDB
         {
             this.ConnectionString = connectionString;
             this.LoggerFactory = loggerFactory;
-            var q = HttpUtility.ParseQueryString(new Uri(connectionString).Query);
-            this.userName = q.Get("userName");
-            this.password = q.Get("password");
+            var query = HttpUtility.ParseQueryString(new Uri(connectionString).Query);
+            this.userName = query.Get("userName");
+            this.password = query.Get("password");
         }
 
         private bool HasUserInfo => !string.IsNullOrEmpty(this.userName) || !string.IsNullOrEmpty(this.password);
@@ -28,20 +28,20 @@ namespace TALDAREN.TimeSeries.InfluxDB
 
         public ITimeSeriesOperator Create(ITimeSeriesIdentity identity)
         {
-            var timeout = TimeSpan.FromSeconds(1);
+            var delayTime = TimeSpan.FromSeconds(1);
             var influxIdentity = (InfluxDBIdentity)identity;
-            var l = LoggerFactory.CreateLogger<InfluxDBTimeSeriesOperator>();
+            var logger = LoggerFactory.CreateLogger<InfluxDBTimeSeriesOperator>();
             var option = new InfluxDBClientOptions(this.ConnectionString) { Timeout = TimeSpan.FromMinutes(5) };
             if (this.HasUserInfo)
             {
                 option.Username = this.userName;
                 option.Password = this.password;
             }
-            var operater = new InfluxDBTimeSeriesOperator(new InfluxDBClient(option), influxIdentity, l, timeout);
+            var influxOperator = new InfluxDBTimeSeriesOperator(new InfluxDBClient(option), influxIdentity, logger, delayTime);
 
-            operater.InitAsync(identity).GetAwaiter().GetResult();
+            influxOperator.InitAsync(identity).GetAwaiter().GetResult();
 
-            return operater;
+            return influxOperator;
         }
     }
 }
