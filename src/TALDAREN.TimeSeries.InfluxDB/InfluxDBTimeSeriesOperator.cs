@@ -60,7 +60,7 @@ public class InfluxDBTimeSeriesOperator : ITimeSeriesOperator
             .Unwrap();
     }
 
-    private async Task LoopSends(object? states)
+    private async Task LoopSends(object? state)
     {
         while (true)
         {
@@ -121,13 +121,13 @@ public class InfluxDBTimeSeriesOperator : ITimeSeriesOperator
 
     public async Task InitAsync(ITimeSeriesIdentity identity)
     {
-        InfluxDBIdentity iden = (InfluxDBIdentity)identity;
-        global::InfluxDB.Client.BucketsApi bucketApi = Client.GetBucketsApi();
-        global::InfluxDB.Client.OrganizationsApi orgApi = Client.GetOrganizationsApi();
-        if (await bucketApi.FindBucketByNameAsync(iden.Bucket) == null)
+        var influxIdentity = (InfluxDBIdentity)identity;
+        var bucketApi = Client.GetBucketsApi();
+        var orgApi = Client.GetOrganizationsApi();
+        if (await bucketApi.FindBucketByNameAsync(influxIdentity.Bucket) == null)
         {
-            var orgs = await orgApi.FindOrganizationsAsync(org: iden.Org);
-            await bucketApi.CreateBucketAsync(iden.Bucket, orgs[0]);
+            var orgs = await orgApi.FindOrganizationsAsync(org: influxIdentity.Org);
+            await bucketApi.CreateBucketAsync(influxIdentity.Bucket, orgs[0]);
         }
     }
 
@@ -150,10 +150,9 @@ public class InfluxDBTimeSeriesOperator : ITimeSeriesOperator
             var qualityRecord = records.SelectMany(x => x.Records).FirstOrDefault(x => x.GetField() == DataQualityColumn);
             if (valueRecord != null)
             {
-                object value = valueRecord.GetValue();
                 lastItems[item.Key] = new VariableInsertItem
                 {
-                    Value = value,
+                    Value = valueRecord.GetValue(),
                     DataQuality = int.Parse(qualityRecord?.GetValue()?.ToString() ?? "0"),
                     Variable = item.Key,
                     Time = valueRecord.GetTimeInDateTime()?.ToLocalTime() ?? DateTime.Now
@@ -183,7 +182,7 @@ public class InfluxDBTimeSeriesOperator : ITimeSeriesOperator
 
     private async Task<int> InsertCore(IEnumerable<VariableInsertItem> items)
     {
-        List<PointData> tags = [];
+        List<PointData> points = [];
         foreach (var item in items)
         {
             if (item.Value is null)
@@ -216,12 +215,11 @@ public class InfluxDBTimeSeriesOperator : ITimeSeriesOperator
                 pointData = pointData.Field(item.ColumnName, Convert.ToInt64(item.Value));
             }
 
-            tags.Add(pointData.Timestamp(item.Time.ToUniversalTime(), global::InfluxDB.Client.Api.Domain.WritePrecision.Ms));
+            points.Add(pointData.Timestamp(item.Time.ToUniversalTime(), WritePrecision.Ms));
         }
 
-        var s = tags.Select(x => x.ToLineProtocol()).ToList();
-        await Client.GetWriteApiAsync().WritePointsAsync(tags, Identity.Bucket, Identity.Org);
-        return tags.Count;
+        await Client.GetWriteApiAsync().WritePointsAsync(points, Identity.Bucket, Identity.Org);
+        return points.Count;
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
@@ -256,7 +254,7 @@ public class InfluxDBTimeSeriesOperator : ITimeSeriesOperator
         foreach (var item in insertDatas)
         {
             items.Add(item.Copy());
-            lastItems.AddOrUpdate(item.Variable ?? string.Empty, item.Copy(), (string k, VariableInsertItem v) =>
+            lastItems.AddOrUpdate(item.Variable ?? string.Empty, item.Copy(), (_, v) =>
             {
                 if (v.Time < item.Time)
                 {
