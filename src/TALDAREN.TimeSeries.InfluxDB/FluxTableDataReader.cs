@@ -38,11 +38,7 @@ public class FluxTableDataReader : DbDataReader
 
     private FluxTable? CurrentTable
     {
-        get
-        {
-            FluxTable? result = null;
-            return !(tableMapping?.TryGetValue(current, out result) ?? false) ? null : result;
-        }
+        get => tableMapping?.GetValueOrDefault(current!);
     }
 
     public override object? this[int ordinal]
@@ -52,21 +48,21 @@ public class FluxTableDataReader : DbDataReader
             if (ordinal == int.MaxValue)
                 return null;
 
-            FluxTable? currtable = CurrentTable;
-            if (currtable != null && !ignoreColumns.Contains(currtable.Columns[ordinal].Label))
+            FluxTable? currentTable = CurrentTable;
+            if (currentTable != null && !ignoreColumns.Contains(currentTable.Columns[ordinal].Label))
             {
-                if (current!.Values.TryGetValue("isnull", out object? obj))
+                if (current!.Values.TryGetValue("isnull", out object? isNull))
                 {
-                    if (obj?.ToString() == "1")
+                    if (isNull?.ToString() == "1")
                         return null;
                 }
             }
 
             object value = current.GetValueByIndex(ordinal);
-            if (replaceVariable && currtable != null && currtable.Columns[ordinal].Label == "variable" &&
-                replaceMap != null && replaceMap.TryGetValue(value.ToString(), out string? vareplaced))
+            if (replaceVariable && currentTable != null && currentTable.Columns[ordinal].Label == "variable" &&
+                replaceMap != null && replaceMap.TryGetValue(value.ToString(), out string? replacedVariable))
             {
-                value = vareplaced;
+                value = replacedVariable;
             }
 
             if (value is Instant instant)
@@ -82,9 +78,9 @@ public class FluxTableDataReader : DbDataReader
         {
             var value = current.GetValueByKey(name);
             if (replaceVariable && name == "variable" && replaceMap != null &&
-                replaceMap.TryGetValue(value.ToString(), out string? vareplaced))
+                replaceMap.TryGetValue(value.ToString(), out string? replacedVariable))
             {
-                value = vareplaced;
+                value = replacedVariable;
             }
 
             if (value is Instant instant)
@@ -128,7 +124,7 @@ public class FluxTableDataReader : DbDataReader
     public override long GetChars(int ordinal, long dataOffset, char[]? buffer, int bufferOffset, int length) =>
         throw new NotImplementedException();
 
-    public override string GetDataTypeName(int ordinal) => this[ordinal]?.GetType()?.FullName!;
+    public override string GetDataTypeName(int ordinal) => this[ordinal]?.GetType().FullName!;
 
     public override DateTime GetDateTime(int ordinal) => Convert.ToDateTime(this[ordinal]);
 
